@@ -49,6 +49,7 @@ namespace XANXSenseInternals
             }
 
             //Get all the entries also
+            int nEntriesBefore = m_lEntries.Count;
             XmlNodeList memberNodeList = theDoc.SelectNodes("//members/member");
             foreach ( XmlNode memberNode in memberNodeList )
             {
@@ -61,7 +62,7 @@ namespace XANXSenseInternals
 
             // Entries are appended to any already in the list, so this can be called repeatedly to
             // merge sources before saving.
-            if (m_lEntries.Count > 0)
+            if (m_lEntries.Count > nEntriesBefore)
             {
                 m_fLoaded = true;
                 return true;
@@ -138,9 +139,10 @@ namespace XANXSenseInternals
             theDoc.Load(fileToCheck);
 
             //Get the namespace field
-            XmlNode apiNode = theDoc.SelectSingleNode("xanx/syntax");
-            // Only documents with an xanx/syntax element are taken as reference pages.
-            if (apiNode == null)
+            XmlNode apiNode = theDoc.SelectSingleNode("xanx/syntax/@namespace");
+            // Only documents whose xanx/syntax element names the assembly to match in its
+            // namespace attribute are taken as reference pages.
+            if (apiNode == null || apiNode.Value != assemblyToMatch)
             {
                 return false;
             }

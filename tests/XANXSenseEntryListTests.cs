@@ -116,7 +116,7 @@ namespace XANXSenseInternals.Tests
         {
             WritePage("Run.xml", "M:Widgets.Gadget.Run(System.Boolean)",
                 "<abstract>Runs <a a=\"T:Widgets.Part\"/> items<mdash/>see <a a=\"M:Widgets.Gadget.Stop\">Stop</a>.</abstract>" +
-                "<syntax><method><m name=\"fast\"><true/> for speed, else <false/>.</m><return>Whether it ran.</return></method></syntax>");
+                "<syntax namespace=\"Widgets\"><method><m name=\"fast\"><true/> for speed, else <false/>.</m><return>Whether it ran.</return></method></syntax>");
 
             Assert.True(LoadRefDocs());
             XmlDocument theDoc = SaveAndRead();
@@ -127,12 +127,13 @@ namespace XANXSenseInternals.Tests
         }
 
         [Fact]
-        public void LoadFromRefDocs_TakesSubfoldersFirst_SkipsNonPagesAndPagesWithoutId()
+        public void LoadFromRefDocs_TakesSubfoldersFirst_SkipsNonPagesOtherAssembliesAndPagesWithoutId()
         {
-            WritePage("Root.xml", "T:Root", "<syntax/>");
-            WritePage("NoId.xml", null, "<syntax/>");
+            WritePage("Root.xml", "T:Root", "<syntax namespace=\"Widgets\"/>");
+            WritePage("NoId.xml", null, "<syntax namespace=\"Widgets\"/>");
             WritePage("NoSyntax.xml", "T:NoSyntax", "<abstract>Not a page.</abstract>");
-            WritePage(Path.Combine("Sub", "Sub.xml"), "T:Sub", "<syntax/>");
+            WritePage("Other.xml", "T:Other", "<syntax namespace=\"Gizmos\"/>");
+            WritePage(Path.Combine("Sub", "Sub.xml"), "T:Sub", "<syntax namespace=\"Widgets\"/>");
 
             Assert.True(LoadRefDocs());
             Assert.Equal(new[] { "T:Sub", "T:Root" }, MemberNames(SaveAndRead()));
@@ -141,7 +142,7 @@ namespace XANXSenseInternals.Tests
         [Fact]
         public void LoadFromRefDocs_MyNameOnConstructorGivesTypeName()
         {
-            WritePage("Ctor.xml", "M:Widgets.Gadget.#ctor", "<abstract>Creates a <myname/>.</abstract><syntax/>");
+            WritePage("Ctor.xml", "M:Widgets.Gadget.#ctor", "<abstract>Creates a <myname/>.</abstract><syntax namespace=\"Widgets\"/>");
 
             LoadRefDocs();
             Assert.Equal("Creates a Widgets.Gadget.", Text(SaveAndRead(), "//member/summary"));
@@ -181,7 +182,7 @@ namespace XANXSenseInternals.Tests
         [Fact]
         public void SaveToXML_LeavesOutEmptySummaryAndReturns_WritesEmptyParamAndAssemblyName()
         {
-            WritePage("Run.xml", "M:A.Run", "<abstract/><syntax><m name=\"n\"/><return/></syntax>");
+            WritePage("Run.xml", "M:A.Run", "<abstract/><syntax namespace=\"Widgets\"><m name=\"n\"/><return/></syntax>");
 
             LoadRefDocs();
             XmlDocument theDoc = SaveAndRead();
