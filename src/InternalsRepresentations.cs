@@ -237,7 +237,6 @@ namespace XANXSenseInternals
 
             XmlDocument theIDocument = new XmlDocument();
             theIDocument.XmlResolver = null;
-            string stuffToWrite = sw.ToString();
             theIDocument.LoadXml(sw.ToString());
 
             //Get the syntax name/ Id
