@@ -139,10 +139,10 @@ namespace XANXSenseInternals
             theDoc.Load(fileToCheck);
 
             //Get the namespace field
-            XmlNode apiNode = theDoc.SelectSingleNode("xanx/syntax/@namespace");
+            XmlNode namespaceNode = theDoc.SelectSingleNode("xanx/syntax/@namespace");
             // Only documents whose xanx/syntax element names the assembly to match in its
             // namespace attribute are taken as reference pages.
-            if (apiNode == null || apiNode.Value != assemblyToMatch)
+            if (namespaceNode == null || namespaceNode.Value != assemblyToMatch)
             {
                 return false;
             }
@@ -235,12 +235,12 @@ namespace XANXSenseInternals
             idTransform.Transform(inputDocXML, xtw);
             xtw.Close();
 
-            XmlDocument theIDocument = new XmlDocument();
-            theIDocument.XmlResolver = null;
-            theIDocument.LoadXml(sw.ToString());
+            XmlDocument theIdDocument = new XmlDocument();
+            theIdDocument.XmlResolver = null;
+            theIdDocument.LoadXml(sw.ToString());
 
             //Get the syntax name/ Id
-            XmlNode idNode = theIDocument.SelectSingleNode("topic/id");
+            XmlNode idNode = theIdDocument.SelectSingleNode("topic/id");
             if (idNode != null)
             {
                 m_szFullTypeName = idNode.InnerText;
@@ -347,9 +347,9 @@ namespace XANXSenseInternals
                             // The node is replaced by this entry's own name. For example
                             // "M:Ns.Type.#ctor" becomes "Ns.Type", so a constructor reads as its
                             // type name.
-                            string hold4thisRef = StripLink(m_szFullTypeName);
-                            hold4thisRef = hold4thisRef.Replace(".#ctor","");
-                            replacementText = replacementText.Insert(0,hold4thisRef);
+                            string szOwnName = StripLink(m_szFullTypeName);
+                            szOwnName = szOwnName.Replace(".#ctor","");
+                            replacementText = replacementText.Insert(0,szOwnName);
                         }
 
                         //Ok, get all the text from the node
